@@ -10,6 +10,8 @@ return await MoaCommand.RunAsync(args);
 
 internal static class MoaCommand
 {
+    private static readonly ArchiveService ArchiveService = new();
+
     /// <summary>
     /// The exit codes listed here match the values returned by RunAsync: 0, 1, 2 and 130.
     /// </summary>
@@ -116,24 +118,24 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                         var password = ReadPassword(options);
                         // An explicit --format takes priority over the archive extension. When it
                         // is absent, a path with no recognised extension is a usage error.
-                        var options2 = new ArchiveCreateOptions
+                        var options2 = new CreateRequest
                         {
-                            ArchivePath = options.Positionals[0],
-                            SourcePaths = options.Positionals.Skip(1).ToList(),
+                            Destination = options.Positionals[0],
+                            Sources = options.Positionals.Skip(1).ToList(),
                             Format = options.Has("format")
                                 ? ParseFormat(options.Get("format")!)
                                 : ParseFormat(InferFormat(options.Positionals[0])),
-                            Level = options.Has("level")
-                                ? ParseEnum<ArchiveCompressionLevel>(options.Get("level")!, "level")
-                                : ArchiveCompressionLevel.Balanced,
+                            Preset = options.Has("level")
+                                ? ParseEnum<CompressionPreset>(options.Get("level")!, "level")
+                                : CompressionPreset.Balanced,
                             Password = password,
                             EncryptFileNames = !options.Has("no-encrypt-names"),
-                            VolumeSizeBytes = options.Has("split")
+                            SplitSizeBytes = options.Has("split")
                                 ? ParseSize(options.Get("split")!)
                                 : null,
-                            RecoveryRecordPercent = options.Has("recovery")
+                            RecoveryPercent = options.Has("recovery")
                                 ? ParseInteger(options.Get("recovery")!, "recovery", 0, 100)
-                                : null
+                                : 0
                         };
                         var output = await ArchiveService.CreateAsync(options2,
                             progress,
@@ -149,18 +151,18 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                             "max-size");
                         options.RequirePositionals(1, 1, "extract <archive> [-o <directory>]");
                         var archive = options.Positionals[0];
-                        var result = await ArchiveService.ExtractAsync(new ArchiveExtractOptions
+                        var result = await ArchiveService.ExtractAsync(new ExtractRequest
                         {
                             ArchivePath = archive,
-                            OutputDirectory = options.Get("output") ?? Directory.GetCurrentDirectory(),
-                            OverwriteMode = options.Has("overwrite")
-                                ? ParseEnum<ArchiveOverwriteMode>(options.Get("overwrite")!, "overwrite")
-                                : ArchiveOverwriteMode.Fail,
+                            Destination = options.Get("output") ?? Directory.GetCurrentDirectory(),
+                            Overwrite = options.Has("overwrite")
+                                ? ParseEnum<OverwritePolicy>(options.Get("overwrite")!, "overwrite")
+                                : OverwritePolicy.Fail,
                             Password = ReadPassword(options),
-                            CreateSubfolderFromArchive = !options.Has("no-subfolder"),
-                            MaximumTotalBytes = options.Has("max-size")
+                            CreateSubfolder = !options.Has("no-subfolder"),
+                            MaxExtractedBytes = options.Has("max-size")
                                 ? ParseSize(options.Get("max-size")!)
-                                : ArchiveExtractOptions.DefaultMaximumTotalBytes
+                                : ExtractRequest.DefaultMaximumTotalBytes
                         }, progress,
                             cancellation.Token);
                         Print(result, json);
@@ -184,7 +186,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                         options.Allow("password", "password-env");
                         options.RequirePositionals(1, 1, "test <archive>");
                         var result = await ArchiveService.TestAsync(options.Positionals[0], ReadPassword(options),
-                            cancellation.Token);
+                            progress, cancellation.Token);
                         Print(result, json);
                         // An invalid archive is not an exception, so the exit code 1 is set here
                         // from the result.
@@ -198,7 +200,6 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                         var result = await ArchiveService.RepairAsync(
                             options.Positionals[0],
                             options.Get("output") ?? Directory.GetCurrentDirectory(),
-                            ReadPassword(options),
                             progress,
                             cancellation.Token);
                         Print(result, json);
@@ -247,7 +248,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                     case "engines":
                     {
                         options.Allow();
-                        var engines = ArchiveCatalog.GetEngines();
+                        var engines = ArchiveService.GetEngines();
                         Print(engines, json);
                         return 0;
                     }
@@ -511,7 +512,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
             "zip" => ArchiveFormat.Zip,
             "7z" or "sevenzip" => ArchiveFormat.SevenZip,
             "tar" => ArchiveFormat.Tar,
-            "tgz" or "tar.gz" => ArchiveFormat.TarGz,
+            "tgz" or "tar.gz" => ArchiveFormat.TarGZip,
             "tar.zstd" or "tar.zst" or "tzst" => ArchiveFormat.TarZstd,
             "rar" => ArchiveFormat.Rar,
             _ => throw new UsageException("지원하지 않는 형식: " + value)
