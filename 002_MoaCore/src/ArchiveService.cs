@@ -278,7 +278,7 @@ public sealed partial class ArchiveService : IArchiveService {
             await DrainTarTrailerAsync(stream, token);
         }
     }
-    internal static async Task CopyExactlyAsync(Stream input, Stream output, long expected, Crc32? crc, Action<int> copied, CancellationToken token) {
+    internal static async Task CopyExactlyAsync(Stream input, Stream output, long expected, Crc32? crc, Action<int>? copied, CancellationToken token) {
         byte[] buffer = new byte[128 << 10]; long total = 0;
         while (true) {
             var count = await input.ReadAsync(buffer, token); if (count == 0) break;

@@ -75,9 +75,9 @@ internal class PassThroughStream(Stream inner, bool leaveOpen = false) : Stream
     public override async ValueTask<int> ReadAsync(Memory<byte> buffer, CancellationToken cancellationToken = default) {
         var count = await Inner.ReadAsync(buffer, cancellationToken); OnRead(buffer.Span[..count], buffer.Length); return count;
     }
-    public override void Write(byte[] buffer, int offset, int count) => Inner.Write(buffer, offset, count);
+    public override void Write(byte[] buffer, int offset, int count) => Write(buffer.AsSpan(offset, count));
     public override void Write(ReadOnlySpan<byte> buffer) => Inner.Write(buffer);
-    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => Inner.WriteAsync(buffer, offset, count, cancellationToken);
+    public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken) => WriteAsync(buffer.AsMemory(offset, count), cancellationToken).AsTask();
     public override ValueTask WriteAsync(ReadOnlyMemory<byte> buffer, CancellationToken cancellationToken = default) => Inner.WriteAsync(buffer, cancellationToken);
     protected override void Dispose(bool disposing) { if (disposing && !leaveOpen) Inner.Dispose(); base.Dispose(disposing); }
 }

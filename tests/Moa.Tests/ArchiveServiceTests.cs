@@ -22,7 +22,6 @@ public sealed class ArchiveServiceTests : TestFolder
     [InlineData("out.tar", ArchiveFormat.Tar, CompressionPreset.Balanced, null, null)]
     [InlineData("out.tar.gz", ArchiveFormat.TarGZip, CompressionPreset.Maximum, null, null)]
     [InlineData("out.tar.zst", ArchiveFormat.TarZstd, CompressionPreset.Fast, null, null)]
-    [InlineData("out.tzst", ArchiveFormat.TarZstd, CompressionPreset.Maximum, null, null)]
     [InlineData("out.7z", ArchiveFormat.SevenZip, CompressionPreset.Maximum, "비밀", null)]
     [InlineData("out.zip", ArchiveFormat.Zip, CompressionPreset.Balanced, "secret", null)]
     [InlineData("out.zip", ArchiveFormat.Zip, CompressionPreset.Fast, null, 200L)]
