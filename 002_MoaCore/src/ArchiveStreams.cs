@@ -116,8 +116,8 @@ internal sealed class LimitedReadStream(Stream inner, long limit) : PassThroughS
 }
 
 /// <summary>
-/// A gzip read stream that checks the trailer's CRC-32 and size against the data at its end.
-/// GZipStream checks neither.
+/// A gzip read stream that checks the trailer's CRC-32 and size against the data at its end,
+/// itself rather than leaving it to the runtime's decompressor.
 /// </summary>
 internal sealed class VerifiedGzipStream : PassThroughStream
 {

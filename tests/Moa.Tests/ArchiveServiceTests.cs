@@ -119,7 +119,6 @@ public sealed class ArchiveServiceTests : TestFolder
         await _service.CreateAsync(new CreateRequest { Sources = [At("same.txt")], Destination = At(name), Format = ArchiveService.DetectFormat(name)!.Value, Preset = CompressionPreset.Fast });
         var bytes = File.ReadAllBytes(At(name));
         switch (name) {
-            // The stored data of a stored entry sits right after its 30-byte local header and name.
             case "d.zip": bytes = Rezip(); break;
             case "d.tar.gz": bytes[^8] ^= 1; break;
             default: bytes = bytes[..^12]; break;
@@ -130,6 +129,7 @@ public sealed class ArchiveServiceTests : TestFolder
         Assert.Contains(name == "d.zip" ? "CRC" : "", result.Message);
         Assert.NotEmpty(result.Message);
 
+        // A stored entry's data sits right after its 30-byte local header and name.
         byte[] Rezip() {
             using var memory = new MemoryStream();
             using (var zip = new ZipArchive(memory, ZipArchiveMode.Create, true))
@@ -150,9 +150,17 @@ public sealed class ArchiveServiceTests : TestFolder
     public async Task Cancelling_ends_the_operation_and_leaves_no_temp_folder()
     {
         using var cancellation = new CancellationTokenSource();
-        var progress = new Reports(p => { if (p.Stage == "압축 중") cancellation.Cancel(); });
+        var progress = new CancelOnCopy(cancellation);
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => _service.CreateAsync(new CreateRequest { Sources = Sources(), Destination = At("x.7z"), Format = ArchiveFormat.SevenZip }, progress, cancellation.Token));
         Assert.False(File.Exists(At("x.7z")));
         Assert.False(LeftTemp(Root));
+    }
+
+    /// <summary>
+    /// Cancels as soon as copying starts; a report arrives at once, unlike through Progress&lt;T&gt;.
+    /// </summary>
+    private sealed class CancelOnCopy(CancellationTokenSource cancellation) : IProgress<ArchiveProgress>
+    {
+        public void Report(ArchiveProgress value) { if (value.Stage == "압축 중") cancellation.Cancel(); }
     }
 }

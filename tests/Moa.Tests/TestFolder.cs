@@ -1,6 +1,3 @@
-using System.Collections.Concurrent;
-using Moa.Core;
-
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Moa.Tests;
@@ -27,13 +24,4 @@ public abstract class TestFolder : IDisposable
     protected static bool LeftTemp(string folder) => Directory.EnumerateDirectories(folder, ".moa-*").Any();
 
     public void Dispose() => Directory.Delete(Root, true);
-}
-
-/// <summary>
-/// Collects reports synchronously, unlike Progress&lt;T&gt;; an optional action runs on each.
-/// </summary>
-public sealed class Reports(Action<ArchiveProgress>? action = null) : IProgress<ArchiveProgress>
-{
-    public ConcurrentQueue<ArchiveProgress> Seen { get; } = new();
-    public void Report(ArchiveProgress value) { Seen.Enqueue(value); action?.Invoke(value); }
 }
