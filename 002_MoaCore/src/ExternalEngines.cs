@@ -290,11 +290,12 @@ internal sealed class ExternalEngines
         var configured = Environment.GetEnvironmentVariable(variable);
         // The configured path goes first, so it always wins when the file exists.
         if (!string.IsNullOrWhiteSpace(configured)) candidates.Add(configured.Trim('"'));
-        foreach (var start in new[] { AppContext.BaseDirectory, Environment.CurrentDirectory })
+        // Only the app's own folder is searched, never the working directory a user starts it from.
+        foreach (var start in new[] { AppContext.BaseDirectory })
         {
             string? directory = start;
-            // Climbs at most 8 directories from each start. Bare names are only tried in the start
-            // directory itself.
+            // Climbs at most 8 directories from the app's folder. Bare names are only tried in that
+            // folder itself.
             for (var depth = 0; directory is not null && depth < 8; depth++, directory = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(directory)))
                 foreach (var name in names)
                 {

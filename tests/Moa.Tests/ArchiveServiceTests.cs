@@ -9,12 +9,17 @@ public sealed class ArchiveServiceTests : TestFolder
     private readonly ArchiveService _service = new();
 
     [Fact]
-    public void GetEngines_lists_the_four_engines_with_7zip_ready()
+    public void GetEngines_lists_the_four_engines_with_7zip_ready_and_none_from_the_working_directory()
     {
         var engines = _service.GetEngines();
         Assert.Equal(["Moa / .NET", "Zstandard", "7-Zip", "RAR"], engines.Select(x => x.Name));
         Assert.True(engines[2].Available);
         Assert.Equal("7zz", Path.GetFileName(engines[2].Path));
+
+        var working = Environment.CurrentDirectory;
+        File.WriteAllText(At("7zz"), "#!/bin/sh\n");
+        try { Environment.CurrentDirectory = Root; Assert.NotEqual(At("7zz"), new ArchiveService().GetEngines()[2].Path); }
+        finally { Environment.CurrentDirectory = working; }
     }
 
     [Theory]
