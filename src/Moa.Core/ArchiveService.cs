@@ -27,7 +27,7 @@ public sealed partial class ArchiveService : IArchiveService {
                 var entries = await ListCoreAsync(path, password, cancellationToken);
                 progress?.Report(new("검사 중", Path.GetFileName(path), 0, 0, 0));
                 if (NeedsExternalRead(path)) await _external.TestAsync(path, password, cancellationToken);
-                else await ReadManagedAsync(path, entries, null, 107374182400L, progress, cancellationToken);
+                else await ReadManagedAsync(path, entries, null, ArchiveSafety.DefaultLimit, progress, cancellationToken);
                 progress?.Report(new("검사 완료", Path.GetFileName(path), 100, 0, 0));
                 return new TestResult(true, entries.Count,
                     DetectFormat(path) == ArchiveFormat.Tar ? "TAR 구조와 모든 항목 읽기를 확인했습니다. TAR 형식에는 데이터 체크섬이 없습니다." : "모든 항목 읽기 및 압축 형식의 무결성 검사를 통과했습니다.");
@@ -143,7 +143,7 @@ public sealed partial class ArchiveService : IArchiveService {
                 request.Overwrite == OverwritePolicy.Skip ? "압축 해제 완료. 기존 파일은 건너뛰었습니다." : "압축 해제를 완료했습니다.");
         } finally { Cleanup(temp); }
     }
-    private async Task<IReadOnlyList<ArchiveEntryInfo>> ListCoreAsync(string archivePath, string? password, CancellationToken token, long limit = 107374182400L) {
+    private async Task<IReadOnlyList<ArchiveEntryInfo>> ListCoreAsync(string archivePath, string? password, CancellationToken token, long limit = ArchiveSafety.DefaultLimit) {
         if (limit <= 0) throw new ArchiveException("압축 해제 크기 제한은 0보다 커야 합니다.");
         var path = ExistingArchive(archivePath);
         if (NeedsExternalRead(path)) {
@@ -174,7 +174,7 @@ public sealed partial class ArchiveService : IArchiveService {
                     total += item.Length;
                     entries.Add(new(item.Name, item.Length, null, item.EntryType == TarEntryType.Directory, false, item.ModificationTime));
                     // Checked after adding, so the 250,001st entry fails.
-                    if (entries.Count > 250_000) throw new ArchiveException("압축 항목 수 제한을 초과했습니다.");
+                    if (entries.Count > ArchiveSafety.EntryLimit) throw new ArchiveException("압축 항목 수 제한을 초과했습니다.");
                 }
             }
             // Reads the stream to its true end so the decompressor consumes its whole input and
@@ -395,8 +395,7 @@ public sealed partial class ArchiveService : IArchiveService {
         } catch { file.Dispose(); throw; }
     }
     private static Stream OpenZstdWrite(Stream file, CompressionPreset preset) {
-        Stream inner = file;
-        CompressionStream stream = new(inner, preset switch { CompressionPreset.Fast => 1, CompressionPreset.Maximum => 19, _ => 3 }, leaveOpen: true);
+        CompressionStream stream = new(file, preset switch { CompressionPreset.Fast => 1, CompressionPreset.Maximum => 19, _ => 3 }, leaveOpen: true);
         // Each Zstandard frame carries a content checksum that is checked on decompression.
         stream.SetParameter(ZstdSharp.Unsafe.ZSTD_cParameter.ZSTD_c_checksumFlag, 1);
         return stream;

@@ -40,7 +40,7 @@ internal sealed class ExternalEngines
             // an earlier one.
             if (!current.TryAdd(key, line[(separator + 3)..])) throw new ArchiveException("중복된 7-Zip 항목 정보입니다.");
             // Checked on every line, so an oversized listing stops before all of it is parsed.
-            if (rows.Count > 250_000) throw new ArchiveException("압축 항목 수 제한을 초과했습니다.");
+            if (rows.Count > ArchiveSafety.EntryLimit) throw new ArchiveException("압축 항목 수 제한을 초과했습니다.");
         }
         if (current.Count > 0) rows.Add(current);
         var result = new List<ArchiveEntryInfo>();
