@@ -118,7 +118,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                         var password = ReadPassword(options);
                         // An explicit --format takes priority over the archive extension. When it
                         // is absent, a path with no recognised extension is a usage error.
-                        var options2 = new CreateRequest
+                        var request = new CreateRequest
                         {
                             Destination = options.Positionals[0],
                             Sources = options.Positionals.Skip(1).ToList(),
@@ -137,10 +137,10 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
                                 ? ParseInteger(options.Get("recovery")!, "recovery", 0, 100)
                                 : 0
                         };
-                        var output = await ArchiveService.CreateAsync(options2,
+                        var result = await ArchiveService.CreateAsync(request,
                             progress,
                             cancellation.Token);
-                        Print(output, json);
+                        Print(result, json);
                         return 0;
                     }
 
@@ -461,7 +461,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
         }
     }
 
-    private static string ReadPassword(Options options)
+    private static string? ReadPassword(Options options)
     {
         // The two password sources are mutually exclusive. When the environment variable is used,
         // it is read before any prompt is considered.
@@ -478,7 +478,7 @@ ZIP / TAR / TAR.GZ / TAR.ZST는 내장 지원합니다.
 
         // A null return means no password was requested.
         if (!options.Has("password"))
-            return null!;
+            return null;
         // ReadKey needs an interactive console, so piped input has to use --password-env.
         if (Console.IsInputRedirected)
             throw new UsageException("입력이 리디렉션된 환경에서는 --password-env <변수명>을 사용하세요.");

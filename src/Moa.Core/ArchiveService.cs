@@ -55,10 +55,10 @@ public sealed partial class ArchiveService : IArchiveService {
             Directory.CreateDirectory(temp);
             try {
                 progress?.Report(new("RAR 복구 중", Path.GetFileName(path), null, 0, 0));
-                var result = PublishFiles(await _external.RepairAsync(path, temp, cancellationToken), target, cancellationToken);
+                var files = PublishFiles(await _external.RepairAsync(path, temp, cancellationToken), target, cancellationToken);
                 // The first published file is reported as the output.
-                return new ArchiveResult(result[0], result.Count, new FileInfo(path).Length,
-                    result.Sum(x => new FileInfo(x).Length), watch.Elapsed, "복구본을 새 파일로 저장했습니다. 복구본을 검사한 뒤 사용하세요.");
+                return new ArchiveResult(files[0], files.Count, new FileInfo(path).Length,
+                    files.Sum(x => new FileInfo(x).Length), watch.Elapsed, "복구본을 새 파일로 저장했습니다. 복구본을 검사한 뒤 사용하세요.");
             } finally {
                 Cleanup(temp);
             }
@@ -85,12 +85,12 @@ public sealed partial class ArchiveService : IArchiveService {
         // Temp lives beside the destination so the final move is a rename on the same volume.
         var temp = Path.Combine(parent, ".moa-create-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(temp);
         try {
-            string output; long result;
+            string output; long outputBytes;
             // Managed writing covers only unencrypted, unsplit ZIP and TAR variants; everything
             // else goes through the external engine.
             if (request.Format is ArchiveFormat.SevenZip or ArchiveFormat.Rar || !string.IsNullOrEmpty(request.Password) || request.SplitSizeBytes is not null) {
                 var files = PublishFiles(await _external.CreateAsync(request, plan, temp, progress, token), parent, token);
-                output = files[0]; result = files.Sum(x => new FileInfo(x).Length);
+                output = files[0]; outputBytes = files.Sum(x => new FileInfo(x).Length);
             } else {
                 var outputPath = Path.Combine(temp, Path.GetFileName(destination));
                 await WriteManagedAsync(request, plan, outputPath, progress, token);
@@ -99,10 +99,10 @@ public sealed partial class ArchiveService : IArchiveService {
                 // writing. File.Move without overwrite fails if destination now exists.
                 ArchiveSafety.NoLinks(destination);
                 File.Move(outputPath, destination);
-                output = destination; result = new FileInfo(destination).Length;
+                output = destination; outputBytes = new FileInfo(destination).Length;
             }
             progress?.Report(new("압축 완료", Path.GetFileName(output), 100, plan.TotalBytes, plan.TotalBytes));
-            return new ArchiveResult(output, plan.Entries.Count, plan.TotalBytes, result, watch.Elapsed,
+            return new ArchiveResult(output, plan.Entries.Count, plan.TotalBytes, outputBytes, watch.Elapsed,
                 request.Format == ArchiveFormat.Zip && !string.IsNullOrEmpty(request.Password) ? "AES-256 ZIP 생성 완료. ZIP 형식은 파일 이름을 암호화하지 않습니다." : "압축 파일을 생성했습니다.");
         } finally { Cleanup(temp); }
     }
@@ -137,9 +137,9 @@ public sealed partial class ArchiveService : IArchiveService {
             PreflightDestination(entries, destination, archive, request.Overwrite);
             CommitExtraction(payload, destination, temp, entries, request.Overwrite, token);
             // Total comes from the listing, so skipped existing files are still counted.
-            var result = entries.Where(x => !x.IsDirectory).Sum(x => x.Size);
-            progress?.Report(new("압축 해제 완료", destination, 100, result, result));
-            return new ArchiveResult(destination, entries.Count, new FileInfo(archive).Length, result, watch.Elapsed,
+            var extractedBytes = entries.Where(x => !x.IsDirectory).Sum(x => x.Size);
+            progress?.Report(new("압축 해제 완료", destination, 100, extractedBytes, extractedBytes));
+            return new ArchiveResult(destination, entries.Count, new FileInfo(archive).Length, extractedBytes, watch.Elapsed,
                 request.Overwrite == OverwritePolicy.Skip ? "압축 해제 완료. 기존 파일은 건너뛰었습니다." : "압축 해제를 완료했습니다.");
         } finally { Cleanup(temp); }
     }
@@ -200,9 +200,9 @@ public sealed partial class ArchiveService : IArchiveService {
                 var local = source.Modified.ToLocalTime(); if (local.Year is >= 1980 and <= 2107) entry.LastWriteTime = local;
                 // 0x10 is the DOS directory attribute.
                 if (source.IsDirectory) { entry.ExternalAttributes = 0x10; continue; }
-                using var input = File.OpenRead(source.FullPath); using var output2 = entry.Open();
+                using var input = File.OpenRead(source.FullPath); using var entryStream = entry.Open();
                 // processed is shared across entries, so progress is for the whole archive.
-                await CopyExactlyAsync(input, output2, source.Length, null, count => Report(progress, "압축 중", source.Name, processed += count, plan.TotalBytes), token);
+                await CopyExactlyAsync(input, entryStream, source.Length, null, count => Report(progress, "압축 중", source.Name, processed += count, plan.TotalBytes), token);
             }
             return;
         }
@@ -267,11 +267,11 @@ public sealed partial class ArchiveService : IArchiveService {
                 var output = destination is null ? null : ArchiveSafety.Resolve(destination, item.Name);
                 if (item.EntryType == TarEntryType.Directory) { if (output is not null) Directory.CreateDirectory(output); continue; }
                 if (item.Length > limit - processed) throw new ArchiveException("압축 해제 크기 제한을 초과했습니다.");
-                using var input = OpenOutput(output);
+                using var outputStream = OpenOutput(output);
                 // An entry without a data stream is only allowed when its length is 0.
-                if (item.DataStream is not null) await CopyExactlyAsync(item.DataStream, input, item.Length, null, count => Report(progress, stage, item.Name, processed += count, total), token);
+                if (item.DataStream is not null) await CopyExactlyAsync(item.DataStream, outputStream, item.Length, null, count => Report(progress, stage, item.Name, processed += count, total), token);
                 else if (item.Length != 0) throw new ArchiveException("TAR 데이터가 없습니다: " + item.Name);
-                if (output is not null) { input.Dispose(); SetModified(output, item.ModificationTime); }
+                if (output is not null) { outputStream.Dispose(); SetModified(output, item.ModificationTime); }
             }
             // Catches a TAR that now ends before all listed entries.
             if (expectedIndex != entries.Count) throw new ArchiveException("TAR 항목 수가 변경되었습니다.");
@@ -412,8 +412,8 @@ public sealed partial class ArchiveService : IArchiveService {
     private static void ValidateZipType(ZipArchiveEntry item) {
         // Upper 16 bits hold the Unix mode. 0 means no mode recorded, 0x4000 is a directory,
         // 0x8000 a regular file. 0x400 is the Windows reparse-point attribute.
-        var file = (item.ExternalAttributes >> 16) & 0xF000;
-        if (file is not (0 or 0x4000 or 0x8000) || (item.ExternalAttributes & 0x400) != 0)
+        var type = (item.ExternalAttributes >> 16) & 0xF000;
+        if (type is not (0 or 0x4000 or 0x8000) || (item.ExternalAttributes & 0x400) != 0)
             throw new ArchiveException("링크 또는 특수 파일은 압축 해제하지 않습니다: " + item.FullName);
     }
     private static void ValidateTarType(TarEntry item) {

@@ -106,7 +106,7 @@ internal sealed class ExternalEngines
         if (request.Format == ArchiveFormat.Rar)
         {
             // RAR levels map to 1/3/5 and 7-Zip levels to 1/5/9 for Fast, Normal and Maximum.
-            args.AddRange(["a", "-r", "-y", "-idq", "-ma5", "-m" + (request.Preset switch { CompressionPreset.Fast => 1, CompressionPreset.Maximum => 5, _ => 3 }).ToString()]);
+            args.AddRange(["a", "-r", "-y", "-idq", "-ma5", "-m" + (request.Preset switch { CompressionPreset.Fast => 1, CompressionPreset.Maximum => 5, _ => 3 })]);
             // -hp also encrypts file names. -p- means no password.
             if (!string.IsNullOrEmpty(request.Password)) args.Add((request.EncryptFileNames ? "-hp" : "-p") + request.Password);
             else args.Add("-p-");
@@ -263,19 +263,19 @@ internal sealed class ExternalEngines
 
     private static ArchiveException EngineError(int code, string error, string output, IReadOnlyList<string> arguments)
     {
-        var trusted = (error + "\n" + output).Trim();
+        var detail = (error + "\n" + output).Trim();
         foreach (var argument in arguments)
         {
             var password = argument.StartsWith("-hp", StringComparison.Ordinal) ? argument[3..] :
                            argument.StartsWith("-p", StringComparison.Ordinal) ? argument[2..] : "";
             // Every -p or -hp value is masked in the engine text. The "-p-" no-password marker is
             // skipped.
-            if (password.Length > 0 && password != "-") trusted = trusted.Replace(password, "[REDACTED]", StringComparison.Ordinal);
+            if (password.Length > 0 && password != "-") detail = detail.Replace(password, "[REDACTED]", StringComparison.Ordinal);
         }
         // Redaction runs before truncation so a password is never cut in half, which would stop it
         // matching. Only the last 2000 characters are kept.
-        if (trusted.Length > 2000) trusted = trusted[^2000..];
-        return new ArchiveException($"압축 엔진 오류 (종료 코드 {code}). 암호, 파일 손상, 누락된 분할 파일을 확인해 주세요.\n{trusted}");
+        if (detail.Length > 2000) detail = detail[^2000..];
+        return new ArchiveException($"압축 엔진 오류 (종료 코드 {code}). 암호, 파일 손상, 누락된 분할 파일을 확인해 주세요.\n{detail}");
     }
 
     /// <summary>
@@ -291,18 +291,15 @@ internal sealed class ExternalEngines
         // The configured path goes first, so it always wins when the file exists.
         if (!string.IsNullOrWhiteSpace(configured)) candidates.Add(configured.Trim('"'));
         // Only the app's own folder is searched, never the working directory a user starts it from.
-        foreach (var start in new[] { AppContext.BaseDirectory })
-        {
-            string? directory = start;
-            // Climbs at most 8 directories from the app's folder. Bare names are only tried in that
-            // folder itself.
-            for (var depth = 0; directory is not null && depth < 8; depth++, directory = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(directory)))
-                foreach (var name in names)
-                {
-                    candidates.Add(Path.Combine(directory, "tools", folder, name));
-                    if (depth == 0) candidates.Add(Path.Combine(directory, name));
-                }
-        }
+        string? current = AppContext.BaseDirectory;
+        // Climbs at most 8 directories from the app's folder. Bare names are only tried in that
+        // folder itself.
+        for (var depth = 0; current is not null && depth < 8; depth++, current = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(current)))
+            foreach (var name in names)
+            {
+                candidates.Add(Path.Combine(current, "tools", folder, name));
+                if (depth == 0) candidates.Add(Path.Combine(current, name));
+            }
         if (OperatingSystem.IsWindows())
             foreach (var programFiles in new[] { Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86) })
             foreach (var name in names) candidates.Add(Path.Combine(programFiles, folder == "7zip" ? "7-Zip" : "WinRAR", name));
