@@ -3,6 +3,7 @@ namespace Moa.Core;
 using System.Diagnostics;
 using System.Formats.Tar;
 using System.IO.Compression;
+using System.IO.Hashing;
 using ZstdSharp;
 
 public sealed partial class ArchiveService : IArchiveService {
@@ -249,7 +250,7 @@ public sealed partial class ArchiveService : IArchiveService {
                 await CopyExactlyAsync(input, outputStream, item.Length, crc, count => Report(progress, stage, item.FullName, processed += count, total), token);
                 // The CRC covers the bytes actually copied, so a corrupt entry fails even when its
                 // length matches.
-                if (crc.Value != metadata[i].Crc) throw new ArchiveException("CRC 검사에 실패했습니다: " + item.FullName);
+                if (crc.GetCurrentHashAsUInt32() != metadata[i].Crc) throw new ArchiveException("CRC 검사에 실패했습니다: " + item.FullName);
                 // Disposed before the timestamp is set so closing the stream cannot overwrite it;
                 // the later using-dispose has no further effect.
                 if (output is not null) { outputStream.Dispose(); SetModified(output, item.LastWriteTime); }

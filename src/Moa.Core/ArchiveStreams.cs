@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.IO.Compression;
+using System.IO.Hashing;
 
 namespace Moa.Core;
 
@@ -44,13 +45,6 @@ internal static class ZipMetadataReader
         }
         return result;
     }
-}
-
-internal sealed class Crc32
-{
-    private readonly System.IO.Hashing.Crc32 _hash = new();
-    internal void Append(ReadOnlySpan<byte> data) => _hash.Append(data);
-    internal uint Value => _hash.GetCurrentHashAsUInt32();
 }
 
 /// <summary>
@@ -130,7 +124,7 @@ internal sealed class VerifiedGzipStream : PassThroughStream
         _crc.Append(data); _size += data.Length;
         if (data.Length > 0 || requested == 0) return;
         // The last 8 bytes of the input are the trailer: CRC-32, then the size modulo 2^32.
-        if (BinaryPrimitives.ReadUInt32LittleEndian(_tail.Last) != _crc.Value || BinaryPrimitives.ReadUInt32LittleEndian(_tail.Last.AsSpan(4)) != (uint)_size)
+        if (BinaryPrimitives.ReadUInt32LittleEndian(_tail.Last) != _crc.GetCurrentHashAsUInt32() || BinaryPrimitives.ReadUInt32LittleEndian(_tail.Last.AsSpan(4)) != (uint)_size)
             throw new InvalidDataException("GZIP CRC 또는 크기 검사에 실패했습니다.");
     }
 
